@@ -277,4 +277,38 @@ internal static class PlayerFindHoverObjectPatch
 
     private static int _interactMask;
     private static readonly RaycastHit[] Hits = new RaycastHit[64];
+
+    /// <summary>
+    /// When the game's hover lands on a see-through piece, the camera's ray is cast again and the
+    /// first hit past such pieces, and past the player, is handed back instead, within reach.
+    /// </summary>
+    private static void Postfix(Player __instance, ref GameObject hover, ref Character hoverCreature)
+    {
+        var camera = GameCamera.instance;
+        if (hover == null || hover.GetComponentInParent<SeeThrough>() == null || camera == null) return;
+
+        // 0 marks the mask as not yet built, so it is built once on first use.
+        if (_interactMask == 0)
+            _interactMask = LayerMask.GetMask("item", "piece", "piece_nonsolid", "Default", "static_solid",
+                "Default_small", "character", "character_net", "terrain", "vehicle");
+        var ray = new Ray(camera.transform.position, camera.transform.forward);
+        var count = Physics.RaycastNonAlloc(ray, Hits, 50f, _interactMask);
+        Array.Sort(Hits, 0, count, Nearest.Instance);
+        hover = null;
+        hoverCreature = null;
+        for (var i = 0; i < count; i++)
+        {
+            var collider = Hits[i].collider;
+            if (collider == null || collider.GetComponentInParent<SeeThrough>() != null ||
+                collider.transform.IsChildOf(__instance.transform)) continue;
+            // Only the first hit left counts; beyond reach it hovers nothing, as the game's does.
+            if (Vector3.Distance(__instance.m_eye.position, Hits[i].point) < __instance.m_maxInteractDistance)
+            {
+                hover = collider.gameObject;
+                hoverCreature = collider.GetComponentInParent<Character>();
+            }
+
+            return;
+        }
+    }
 }

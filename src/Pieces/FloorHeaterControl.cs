@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using Jotunn.Extensions;
 using UnityEngine;
 
 namespace TelvaTia.Pieces;
