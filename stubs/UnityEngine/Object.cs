@@ -18,7 +18,9 @@ namespace UnityEngine
     {
         internal bool m_destroyed;
 
-        public string name { get; set; } = string.Empty;
+        private string m_name = string.Empty;
+
+        public virtual string name { get => m_name; set => m_name = value; }
 
         internal bool IsAlive => !m_destroyed;
 
@@ -208,7 +210,7 @@ namespace UnityEngine
 
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject.transform;
-        public new string name { get => m_gameObject.name; set => m_gameObject.name = value; }
+        public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
         public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string value) => m_gameObject.CompareTag(value);
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();

@@ -213,6 +213,10 @@ namespace TelvaTia.Tests
             GameObject wall = World.Place("Landebex_chicken_coop_wall", new Vector3(0, 0, 2.5f));
             Assert.Equal("wood_pole_landebex_steady", wall.transform.Find("New/bars").GetComponent<Renderer>().sharedMaterial.name);
             Assert.Equal("wood_pole_worn_landebex_steady", wall.transform.Find("Worn/bars").GetComponent<Renderer>().sharedMaterial.name);
+            // Rewrapped: the grain runs along each 2 m bar and rail, half a repeat a metre.
+            MeshData bars = MeshData.From(wall.transform.Find("New/bars").GetComponent<MeshFilter>().sharedMesh);
+            Assert.Equal((0f, 1f), ((float)System.Math.Round(bars.Uvs.Min(uv => uv.y), 4), (float)System.Math.Round(bars.Uvs.Max(uv => uv.y), 4)));
+            Assert.All(bars.Uvs, uv => Assert.InRange(uv.x, 0f, 1f));
             World.Place("Landebex_itemstand", new Vector3(0, 1.2f, 3.5f), 180f);
             World.Aim(new Vector3(0, 1.6f, 0), new Vector3(0, 1.2f, 3.5f));
             World.Player.FindHoverObject(out GameObject hover, out _);
