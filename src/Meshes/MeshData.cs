@@ -220,8 +220,19 @@ namespace TelvaTia.Meshes
         public MeshData KeepIslands(Func<Bounds, bool> keep, out List<Bounds> kept)
         {
             int[] island = IslandOf();
+            Dictionary<int, Bounds> bounds = IslandBounds(island, out List<int> order);
+
+            var keptIslands = new HashSet<int>(order.Where(root => keep(bounds[root])));
+            kept = order.Where(keptIslands.Contains).Select(root => bounds[root]).ToList();
+            return Select(t => keptIslands.Contains(island[Triangles[t]]));
+        }
+
+        // Each island's bounds over the vertices its triangles use, and the islands in the order
+        // their first triangles come.
+        internal Dictionary<int, Bounds> IslandBounds(int[] island, out List<int> order)
+        {
             var bounds = new Dictionary<int, Bounds>();
-            var order = new List<int>();
+            order = new List<int>();
             foreach (int v in Triangles)
             {
                 int root = island[v];
@@ -236,24 +247,14 @@ namespace TelvaTia.Meshes
                     order.Add(root);
                 }
             }
-
-            var keptIslands = new HashSet<int>(order.Where(root => keep(bounds[root])));
-            kept = order.Where(keptIslands.Contains).Select(root => bounds[root]).ToList();
-            return Select(t => keptIslands.Contains(island[Triangles[t]]));
+            return bounds;
         }
 
         // For each vertex, the island it belongs to.
         internal int[] IslandOf()
         {
             int[] parent = Enumerable.Range(0, Positions.Count).ToArray();
-            int Root(int i)
-            {
-                while (parent[i] != i)
-                {
-                    i = parent[i] = parent[parent[i]];
-                }
-                return i;
-            }
+            int Root(int i) => Find(parent, i);
             void Join(int a, int b) => parent[Root(a)] = Root(b);
 
             var seen = new Dictionary<Vector3Int, int>();
@@ -283,14 +284,7 @@ namespace TelvaTia.Meshes
         {
             int count = TriangleCount;
             int[] parent = Enumerable.Range(0, count).ToArray();
-            int Root(int i)
-            {
-                while (parent[i] != i)
-                {
-                    i = parent[i] = parent[parent[i]];
-                }
-                return i;
-            }
+            int Root(int i) => Find(parent, i);
 
             var normals = Enumerable.Range(0, count).Select(FaceNormal).ToArray();
             var byEdge = new Dictionary<(Vector3Int, Vector3Int), List<int>>();
@@ -464,6 +458,16 @@ namespace TelvaTia.Meshes
                 }
             }
             return result;
+        }
+
+        // The root of i in a union-find forest, halving the path on the way.
+        private static int Find(int[] parent, int i)
+        {
+            while (parent[i] != i)
+            {
+                i = parent[i] = parent[parent[i]];
+            }
+            return i;
         }
 
         private Vector3 FaceNormal(int t)

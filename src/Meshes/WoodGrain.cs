@@ -34,23 +34,16 @@ namespace TelvaTia.Meshes
         {
             var copy = new MeshData().Append(data, Matrix4x4.identity);
             int[] island = copy.IslandOf();
-            var bounds = new Dictionary<int, Bounds>();
-            for (int i = 0; i < copy.Positions.Count; i++)
-            {
-                if (bounds.TryGetValue(island[i], out Bounds b))
-                {
-                    b.Encapsulate(copy.Positions[i]);
-                    bounds[island[i]] = b;
-                }
-                else
-                {
-                    bounds[island[i]] = new Bounds(copy.Positions[i], Vector3.zero);
-                }
-            }
+            Dictionary<int, Bounds> bounds = copy.IslandBounds(island, out _);
 
             for (int i = 0; i < copy.Positions.Count; i++)
             {
-                Bounds b = bounds[island[i]];
+                // A vertex no triangle uses is never drawn, and keeps its uv.
+                if (!bounds.TryGetValue(island[i], out Bounds b))
+                {
+                    continue;
+                }
+
                 Vector3 size = b.size;
                 int along = size.x >= size.y && size.x >= size.z ? 0 : size.y >= size.z ? 1 : 2;
                 int first = (along + 1) % 3;
