@@ -179,8 +179,6 @@ namespace TelvaTia.Pieces
             Dictionary<Mesh, Mesh> cache = new Dictionary<Mesh, Mesh>();
             foreach (Transform state in states)
             {
-                LODGroup group = state.GetComponent<LODGroup>();
-                LOD[] lods = group.GetLODs();
                 foreach (Transform child in state.Cast<Transform>().Where(c => c.name == "high"))
                 {
                     foreach (MeshRenderer renderer in child.GetComponentsInChildren<MeshRenderer>(true).ToList())
@@ -188,18 +186,19 @@ namespace TelvaTia.Pieces
                         Bounds bounds = PieceBounds(renderer, root);
                         // Anything under "high" shorter than BeamMaxHeight in the root's frame
                         // counts as a beam and is removed whole. Taller renderers are kept, and on
-                        // a tall wall those outside the first LOD are lifted and stretched; the
-                        // first LOD's meshes get their height inside Planks.
+                        // a tall wall they are lifted and stretched.
                         if (bounds.size.y < BeamMaxHeight)
                         {
                             Object.DestroyImmediate(renderer.gameObject);
                         }
-                        else if (spec.HeightScale != 1f && !lods[0].renderers.Contains(renderer))
+                        else if (spec.HeightScale != 1f)
                         {
                             Lift(renderer.transform, root, spec, stretch: true);
                         }
                     }
                 }
+                LODGroup group = state.GetComponent<LODGroup>();
+                LOD[] lods = group.GetLODs();
                 foreach (MeshFilter filter in lods[0].renderers.Where(r => r != null)
                                                   .Select(r => r.GetComponent<MeshFilter>())
                                                   .Where(f => f != null && f.sharedMesh != null))

@@ -388,8 +388,8 @@ internal static class Placeholders
         door.m_closeEffects = Fx("wood_door_close");
     }
 
-    // Each state: under "high" the first LOD's planks and beams in one mesh, and a beam of its
-    // own; then a renderer for the later LOD.
+    // Each state: directly under it the first LOD's planks and beams in one mesh, under "high" a
+    // beam of its own, and a renderer for the later LOD.
     private static void Wall(string name, float width, float height, int wood)
     {
         GameObject prefab = NewPiece(name, "piece_workbench", ("Wood", wood));
@@ -402,7 +402,7 @@ internal static class Placeholders
         foreach (string state in new[] { "New", "Worn", "Broken" })
         {
             Transform holder = Child(prefab.transform, state).transform;
-            MeshRenderer planks = Part(holder, "high/planks", first, material);
+            MeshRenderer planks = Part(holder, "planks", first, material);
             MeshRenderer beam = Part(holder, "high/beam", Boxes(name + "_beam", B(0, height / 2, -0.16f, width, 0.2f, 0.06f)), material);
             MeshRenderer low = Part(holder, "low", Boxes(name + "_low", B(0, height / 2, 0, width, height, 0.1f)), material);
             holder.gameObject.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.3f, new Renderer[] { planks, beam }), new LOD(0.02f, new Renderer[] { low }) });

@@ -234,7 +234,7 @@ namespace TelvaTia.Tests
             World.Start();
             GameObject wall = World.Place("Landebex_wood_wall", Vector3.zero);
             Assert.Null(wall.transform.Find("New/high/beam"));
-            MeshData planks = World.InRoot(wall.transform.Find("New/high/planks").GetComponent<MeshFilter>(), wall.transform);
+            MeshData planks = World.InRoot(wall.transform.Find("New/planks").GetComponent<MeshFilter>(), wall.transform);
             planks.KeepIslands(b => true, out var islands);
             Assert.Equal(8, islands.Count);
             Assert.All(islands, b => Assert.Equal(2f, b.size.y, 3));
@@ -244,7 +244,7 @@ namespace TelvaTia.Tests
                 GameObject tall = World.Place(name, Vector3.zero);
                 foreach (string state in new[] { "New", "Worn", "Broken" })
                 {
-                    Bounds b = World.BoundsOf(World.InRoot(tall.transform.Find(state + "/high/planks").GetComponent<MeshFilter>(), tall.transform));
+                    Bounds b = World.BoundsOf(World.InRoot(tall.transform.Find(state + "/planks").GetComponent<MeshFilter>(), tall.transform));
                     Assert.Equal((0f, 3f), ((float)System.Math.Round(b.min.y, 3), (float)System.Math.Round(b.max.y, 3)));
                 }
                 BoxCollider collider = tall.GetComponent<BoxCollider>();
