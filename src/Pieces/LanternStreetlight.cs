@@ -443,7 +443,8 @@ namespace TelvaTia.Pieces
             MeshData source, Material litMaterial, out Bounds lanternBounds)
         {
             lanternBounds = default;
-            var frame = source.KeepIslands(b => b.min.z >= GraustenTilesPerMetre && b.min.y >= 1.1f, out var candidates);
+            // The lantern's islands start at least 0.27 m out along z and 1.1 m up.
+            var frame = source.KeepIslands(b => b.min.z >= 0.27f && b.min.y >= 1.1f, out var candidates);
             if (candidates.Count == 0)
             {
                 TelvaTiaPlugin.Log.LogWarning(
