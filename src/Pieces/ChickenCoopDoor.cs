@@ -42,7 +42,7 @@ namespace TelvaTia.Pieces
                 Name = "Landebex's Chicken Coop Door",
                 Description = Description,
                 PieceTable = PieceTables.Hammer,
-                Category = "TelvaTia",
+                Category = TelvaTiaPlugin.HammerCategory,
                 CraftingStation = CoopWood.Station,
                 Requirements = CoopWood.Cost,
             };

@@ -49,7 +49,7 @@ namespace TelvaTia.Pieces
                 Name = "Landebex's Chicken Coop Floor",
                 Description = Description,
                 PieceTable = PieceTables.Hammer,
-                Category = "TelvaTia",
+                Category = TelvaTiaPlugin.HammerCategory,
                 CraftingStation = roof.m_craftingStation
                     ? roof.m_craftingStation.name
                     : CraftingStations.Workbench,

@@ -33,7 +33,7 @@ namespace TelvaTia.Pieces
                 Name = "Landebex's Chicken Coop Wall",
                 Description = Description,
                 PieceTable = PieceTables.Hammer,
-                Category = "TelvaTia",
+                Category = TelvaTiaPlugin.HammerCategory,
                 CraftingStation = CoopWood.Station,
                 Requirements = CoopWood.Cost,
             };

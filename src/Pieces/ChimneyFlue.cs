@@ -63,7 +63,7 @@ namespace TelvaTia.Pieces
                 Name = "Landebex's Chimney Flue",
                 Description = "Blocks rain but not smoke. Must be 2m or more above a fireplace. For Renlelia.",
                 PieceTable = PieceTables.Hammer,
-                Category = "TelvaTia",
+                Category = TelvaTiaPlugin.HammerCategory,
                 CraftingStation = CraftingStations.Workbench,
                 Requirements = new[]
                 {

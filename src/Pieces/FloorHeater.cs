@@ -62,7 +62,7 @@ namespace TelvaTia.Pieces
                 Name = "Landebex's Floor Heater",
                 Description = Description,
                 PieceTable = PieceTables.Hammer,
-                Category = "TelvaTia",
+                Category = TelvaTiaPlugin.HammerCategory,
                 CraftingStation = CraftingStations.Workbench,
                 Requirements = new RequirementConfig[]
                 {

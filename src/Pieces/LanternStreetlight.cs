@@ -100,7 +100,7 @@ namespace TelvaTia.Pieces
                 Name = "Landebex's Dvergr Street Light",
                 Description = "A Dvergr lantern hung from a Grausten and Ashwood post. Burns wisps, and shrugs off any weather.",
                 PieceTable = PieceTables.Hammer,
-                Category = "TelvaTia",
+                Category = TelvaTiaPlugin.HammerCategory,
                 // The pole lantern's own crafting station.
                 CraftingStation = poleStation.m_craftingStation ? poleStation.m_craftingStation.name : string.Empty,
                 Requirements = requirements

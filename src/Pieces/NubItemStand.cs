@@ -49,7 +49,7 @@ namespace TelvaTia.Pieces
                 Name = name,
                 Description = description,
                 PieceTable = PieceTables.Hammer,
-                Category = "TelvaTia",
+                Category = TelvaTiaPlugin.HammerCategory,
                 CraftingStation = basePiece.m_craftingStation ? basePiece.m_craftingStation.name : CraftingStations.Workbench,
                 Requirements = basePiece.m_resources
                     .Where(r => r != null && r.m_resItem != null)

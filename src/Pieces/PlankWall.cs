@@ -135,7 +135,7 @@ namespace TelvaTia.Pieces
                 Name = spec.Name,
                 Description = spec.Description,
                 PieceTable = PieceTables.Hammer,
-                Category = "TelvaTia",
+                Category = TelvaTiaPlugin.HammerCategory,
                 CraftingStation = basePiece.m_craftingStation ? basePiece.m_craftingStation.name : CraftingStations.Workbench,
                 Requirements = spec.Cost ?? basePiece.m_resources
                     .Where(r => r != null && r.m_resItem != null)

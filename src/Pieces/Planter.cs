@@ -81,7 +81,7 @@ namespace TelvaTia.Pieces
                 Name = displayName,
                 Description = Description,
                 PieceTable = PieceTables.Hammer,
-                Category = "TelvaTia",
+                Category = TelvaTiaPlugin.HammerCategory,
                 CraftingStation = CraftingStations.Workbench,
                 Requirements = new[]
                 {

@@ -63,7 +63,7 @@ internal static class TriangleFloor
             Name = name,
             Description = description,
             PieceTable = PieceTables.Hammer,
-            Category = "TelvaTia",
+            Category = TelvaTiaPlugin.HammerCategory,
             CraftingStation = piece.m_craftingStation ? piece.m_craftingStation.name : CraftingStations.Workbench,
             Requirements = piece.m_resources.Where(r => r != null && r.m_resItem != null).Select(r =>
                 new RequirementConfig(r.m_resItem.name, r.m_amount, r.m_amountPerLevel, r.m_recover)).ToArray()
