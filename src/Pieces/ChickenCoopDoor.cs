@@ -49,8 +49,8 @@ namespace TelvaTia.Pieces
 
             // Cloned off the Iron Gate, so the gate keeps its collider, hinges
             // and sounds.
-            var wood2x2 = new CustomPiece(PrefabName, BasePrefab, config);
-            GameObject prefab = wood2x2.PiecePrefab;
+            var piece = new CustomPiece(PrefabName, BasePrefab, config);
+            GameObject prefab = piece.PiecePrefab;
             // When Build fails, AddPiece is never reached and the piece isn't registered.
             if (!Build(prefab, wood)) return;
 
@@ -59,14 +59,14 @@ namespace TelvaTia.Pieces
             Sprite icon = RenderManager.Instance.Render(prefab, RenderManager.IsometricRotation);
             if (icon != null)
             {
-                wood2x2.Piece.m_icon = icon;
+                piece.Piece.m_icon = icon;
             }
             else
             {
                 TelvaTiaPlugin.Log.LogWarning(
                     "Chicken coop door: icon render failed; using the Iron Gate's icon.");
             }
-            PieceManager.Instance.AddPiece(wood2x2);
+            PieceManager.Instance.AddPiece(piece);
         }
 
         // Returns false when the pieces aren't where the mesh edits expect
@@ -76,7 +76,7 @@ namespace TelvaTia.Pieces
             Transform door = prefab.transform.Find("door");
             Transform frame = prefab.transform.Find("New");
             MeshFilter leaf = door
-                ? System.Linq.Enumerable.FirstOrDefault(door.GetComponentsInChildren<MeshFilter>(true))
+                ? door.GetComponentsInChildren<MeshFilter>(true).FirstOrDefault()
                 : null;
             if (door == null || frame == null || leaf == null)
             {
@@ -84,8 +84,8 @@ namespace TelvaTia.Pieces
                     "Chicken coop door: the Iron Gate's door or frame wasn't found; skipped.");
                 return false;
             }
-            Renderer leafRenderer = ShortenLeaf(leaf, wood);
-            if (leafRenderer == null) return false;
+            Renderer fittingsRenderer = ShortenLeaf(leaf, wood);
+            if (fittingsRenderer == null) return false;
 
             // Frame parts: everything above the split height drops by a metre
             // in world terms.
@@ -152,10 +152,8 @@ namespace TelvaTia.Pieces
                 for (int i = 0; i < lods.Length; i++)
                 {
                     // LOD levels without the leaf are left unchanged.
-                    if (!System.Linq.Enumerable.Contains(
-                            lods[i].renderers, leaf.GetComponent<Renderer>())) continue;
-                    // leafRenderer is the fittings' renderer that ShortenLeaf returned.
-                    lods[i].renderers = lods[i].renderers.Concat(new Renderer[] { leafRenderer }).ToArray();
+                    if (!lods[i].renderers.Contains(leaf.GetComponent<Renderer>())) continue;
+                    lods[i].renderers = lods[i].renderers.Concat(new Renderer[] { fittingsRenderer }).ToArray();
                 }
                 // GetLODs hands back a copy, so the edits only take effect through SetLODs.
                 lod.SetLODs(lods);
@@ -229,11 +227,11 @@ namespace TelvaTia.Pieces
             holder.transform.SetParent(leaf.transform, false);
             holder.layer = leaf.gameObject.layer;
             // Identity matrices, because all three groups are already in the leaf's mesh space.
-            MeshData metalground = new MeshData()
+            MeshData metalParts = new MeshData()
                 .Append(bottom, Matrix4x4.identity)
                 .Append(top, Matrix4x4.identity)
                 .Append(fittings, Matrix4x4.identity);
-            holder.AddComponent<MeshFilter>().sharedMesh = metalground.ToMesh("Landebex_chicken_coop_door_fittings");
+            holder.AddComponent<MeshFilter>().sharedMesh = metalParts.ToMesh("Landebex_chicken_coop_door_fittings");
             Renderer metalRenderer = holder.AddComponent<MeshRenderer>();
             metalRenderer.sharedMaterials = metal;
             return metalRenderer;

@@ -39,19 +39,19 @@ namespace TelvaTia.Pieces
             };
 
             // Cloned off Iron Wall 2x2, so it snaps and tiles like the iron wall.
-            var wood2x2 = new CustomPiece(PrefabName, BasePrefab, config);
+            var piece = new CustomPiece(PrefabName, BasePrefab, config);
             // When Build fails, AddPiece is never reached.
-            if (!Build(wood2x2.PiecePrefab, wood, worn)) return;
+            if (!Build(piece.PiecePrefab, wood, worn)) return;
 
-            CoopWood.MakeWooden(wood2x2.PiecePrefab);
-            wood2x2.PiecePrefab.AddComponent<Patches.SeeThrough>();
+            CoopWood.MakeWooden(piece.PiecePrefab);
+            piece.PiecePrefab.AddComponent<Patches.SeeThrough>();
 
             Sprite icon = RenderManager.Instance.Render(
-                wood2x2.PiecePrefab, RenderManager.IsometricRotation);
-            if (icon != null) wood2x2.Piece.m_icon = icon;
+                piece.PiecePrefab, RenderManager.IsometricRotation);
+            if (icon != null) piece.Piece.m_icon = icon;
             else TelvaTiaPlugin.Log.LogWarning(
                 "Chicken coop wall: icon render failed; using the Cage Wall's icon.");
-            PieceManager.Instance.AddPiece(wood2x2);
+            PieceManager.Instance.AddPiece(piece);
         }
 
         // Returns false when a mesh can't be read or none was found; the piece
@@ -70,22 +70,22 @@ namespace TelvaTia.Pieces
                 // stays shared.
                 if (!rewrapped.TryGetValue(meshFilter.sharedMesh, out Mesh mesh))
                 {
-                    MeshData data = Meshes.MeshData.From(meshFilter.sharedMesh);
+                    MeshData data = MeshData.From(meshFilter.sharedMesh);
                     if (data == null)
                     {
                         TelvaTiaPlugin.Log.LogWarning(
                             "Chicken coop wall: '" + meshFilter.name + "' can't be read; skipped.");
                         return false;
                     }
-                    mesh = Meshes.WoodGrain.Rewrap(data)
+                    mesh = WoodGrain.Rewrap(data)
                         .ToMesh(meshFilter.sharedMesh.name + "_landebex_wood");
                     rewrapped[meshFilter.sharedMesh] = mesh;
                 }
                 meshFilter.sharedMesh = mesh;
                 // A filter on the root has no parent and gets the plain wood.
-                bool forged = meshFilter.transform.parent != null
+                bool wornPart = meshFilter.transform.parent != null
                     && meshFilter.transform.parent.name != "New";
-                renderer.sharedMaterial = forged ? worn : wood;
+                renderer.sharedMaterial = wornPart ? worn : wood;
             }
             // False when no mesh was converted at all.
             return rewrapped.Count > 0;
