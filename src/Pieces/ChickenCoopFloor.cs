@@ -113,16 +113,16 @@ namespace TelvaTia.Pieces
             }
             Flatten(thatch);
 
-            var straws_go = new GameObject("thatch");
+            var thatchObject = new GameObject("thatch");
             // With an identity local transform, the flattened coordinates become the floor's local
             // coordinates.
-            straws_go.transform.SetParent(prefab.transform, false);
-            straws_go.AddComponent<MeshFilter>().sharedMesh = thatch.ToMesh(
+            thatchObject.transform.SetParent(prefab.transform, false);
+            thatchObject.AddComponent<MeshFilter>().sharedMesh = thatch.ToMesh(
                 "Landebex_chicken_coop_thatch");
-            MeshRenderer straws_renderer = straws_go.AddComponent<MeshRenderer>();
-            straws_renderer.sharedMaterial = straw;
+            MeshRenderer thatchRenderer = thatchObject.AddComponent<MeshRenderer>();
+            thatchRenderer.sharedMaterial = straw;
             // The thatch is added to every LOD level.
-            IncludeInLods(prefab, straws_renderer);
+            IncludeInLods(prefab, thatchRenderer);
 
             RaiseWalkSurface(prefab);
 
@@ -155,31 +155,29 @@ namespace TelvaTia.Pieces
         // layer from ThatchBase up, the distance along the slope becomes z.
         private static void Flatten(Meshes.MeshData thatch)
         {
-            float along(Vector3 p) => Vector3.Dot(p - SlopeCentre, SlopeNormal);
+            float Depth(Vector3 p) => Vector3.Dot(p - SlopeCentre, SlopeNormal);
             // Precomputed because the loop overwrites the positions, and the range is needed
             // before any vertex moves.
-            var depths = thatch.Positions.Select(along).ToList();
+            var depths = thatch.Positions.Select(Depth).ToList();
             float deepest = depths.Min();
             float least = depths.Max();
-            float thickness = ThatchThickness;
-
             for (int i = 0; i < thatch.Positions.Count; i++)
             {
                 Vector3 p = thatch.Positions[i];
-                float depth = Vector3.Dot(p - SlopeCentre, DownSlope);
+                float along = Vector3.Dot(p - SlopeCentre, DownSlope);
                 // Within ±HalfSlope, the slope is scaled onto ±1, the floor's two metres. The
-                // overhang past that keeps its length. E.g. depth 0.559 becomes 0.5 and depth
+                // overhang past that keeps its length. E.g. 0.559 along the slope becomes 0.5 and
                 // 1.318 becomes 1.2.
-                float tilted = Mathf.Abs(depth) <= HalfSlope
-                    ? depth * (1f / HalfSlope)
-                    : Mathf.Sign(depth) * (1f + Mathf.Abs(depth) - HalfSlope);
+                float tilted = Mathf.Abs(along) <= HalfSlope
+                    ? along * (1f / HalfSlope)
+                    : Mathf.Sign(along) * (1f + Mathf.Abs(along) - HalfSlope);
                 // The depth range maps onto ThatchBase .. ThatchBase + ThatchThickness. The 0.01
                 // floor avoids dividing by zero when all straw lies in one plane; every vertex
                 // then sits at ThatchBase.
                 thatch.Positions[i] = new Vector3(
                     p.x,
                     ThatchBase + (depths[i] - deepest)
-                    * thickness / Mathf.Max(0.01f, least - deepest),
+                    * ThatchThickness / Mathf.Max(0.01f, least - deepest),
                     tilted);
 
                 // Normals go into the same frame: the SlopeNormal part becomes y and the DownSlope
