@@ -232,7 +232,7 @@ namespace TelvaTia.Pieces
 
             // The islands to drop: wholly above y = -0.7 and centred within 2 cm of the mesh's
             // vertical axis.
-            HashSet<int> below = new HashSet<int>(
+            HashSet<int> removed = new HashSet<int>(
                 islands.Where(island => island.Value.min.y > KeepChainBelow
                             && Mathf.Abs(island.Value.center.x) < ChainAxisTolerance
                             && Mathf.Abs(island.Value.center.z) < ChainAxisTolerance)
@@ -249,7 +249,7 @@ namespace TelvaTia.Pieces
                 {
                     // After the joins a triangle's three vertices share one root, so its first
                     // vertex decides the whole triangle.
-                    if (!below.Contains(Root(submesh[i])))
+                    if (!removed.Contains(Root(submesh[i])))
                     {
                         kept.Add(submesh[i]);
                         kept.Add(submesh[i + 1]);
@@ -262,7 +262,7 @@ namespace TelvaTia.Pieces
             shortened.RecalculateBounds();
             filter.sharedMesh = shortened;
 
-            TelvaTiaPlugin.Log.LogDebug($"Brazier street light: removed {below.Count} chain links from the brazier mesh.");
+            TelvaTiaPlugin.Log.LogDebug($"Brazier street light: removed {removed.Count} chain links from the brazier mesh.");
         }
 
         /// <summary>
@@ -280,15 +280,15 @@ namespace TelvaTia.Pieces
             AddPart(parent, "post_upper", postVisual, new Vector3(0f, 3f, 0f), vertical, new Vector3(PoleWidth * 5f, PoleWidth, PoleWidth), renderers);
             // Centred at x 1 with scale 2 along the mesh axis, the arm reaches x 2 (ArmLength) at
             // the post's top; the brazier hangs at 1.6.
-            AddPart(parent, $"arm", beamVisual, new Vector3(1f, 4f, 0f), Quaternion.identity, new Vector3(PoleWidth * 5f, PoleWidth, PoleWidth), renderers);
+            AddPart(parent, "arm", beamVisual, new Vector3(1f, PostHeight, 0f), Quaternion.identity, new Vector3(PoleWidth * 5f, PoleWidth, PoleWidth), renderers);
 
             Vector2 armStart = new Vector2(0f, 3f);
-            Vector2 armEnd = new Vector2(1f, 4f);
+            Vector2 armEnd = new Vector2(1f, PostHeight);
             Vector2 armDirection = armEnd - armStart;
             float braceLength = 0.3f;
             // From (0,3) to (1,4): the direction is (1,1), so the brace is about 1.414 long and
             // turned 45°, centred at (0.5,3.5).
-            AddPart(parent, "brace", postVisual, (Vector3)(armStart + armEnd) / 2f, Quaternion.Euler(0f, 0f, Mathf.Atan2(armDirection.y, armDirection.x) * Mathf.Rad2Deg), new Vector3(armDirection.magnitude, braceLength, braceLength), renderers);
+            AddPart(parent, "brace", postVisual, (armStart + armEnd) / 2f, Quaternion.Euler(0f, 0f, Mathf.Atan2(armDirection.y, armDirection.x) * Mathf.Rad2Deg), new Vector3(armDirection.magnitude, braceLength, braceLength), renderers);
 
             // The four feet around the post bottom.
             float centerOffset = PoleWidth / 2f - braceLength + PoleWidth / 2f;
