@@ -70,13 +70,13 @@ namespace TelvaTia.Pieces
         {
             var prefab = PrefabManager.Instance.GetPrefab(BasePrefab);
             var pole = PrefabManager.Instance.GetPrefab(LanternPrefab);
-            var poleStation = pole != null ? pole.GetComponent<Piece>() : null;
+            var polePiece = pole != null ? pole.GetComponent<Piece>() : null;
             var fuelItem = PrefabManager.Instance.GetPrefab(FuelItem);
             var sources = new[] { TaperedPrefab, GraustenPrefab, AshPolePrefab, ArchPrefab }
                 .ToDictionary(n => n, n => PrefabManager.Instance.GetPrefab(n));
             // Every source is checked before CustomPiece clones the brazier, so a missing one
             // leaves nothing registered.
-            if (prefab == null || poleStation == null || fuelItem == null
+            if (prefab == null || polePiece == null || fuelItem == null
                 || sources.Values.Any(p => p == null))
             {
                 TelvaTiaPlugin.Log.LogWarning(
@@ -85,7 +85,7 @@ namespace TelvaTia.Pieces
             }
 
             // The pole lantern's own requirements, plus Grausten and Blackwood.
-            var requirements = poleStation.m_resources
+            var requirements = polePiece.m_resources
                 .Where(r => r != null && r.m_resItem != null)
                 .Select(r => new RequirementConfig(r.m_resItem.name, r.m_amount, r.m_amountPerLevel, r.m_recover))
                 .Concat(new[]
@@ -102,7 +102,7 @@ namespace TelvaTia.Pieces
                 PieceTable = PieceTables.Hammer,
                 Category = TelvaTiaPlugin.HammerCategory,
                 // The pole lantern's own crafting station.
-                CraftingStation = poleStation.m_craftingStation ? poleStation.m_craftingStation.name : string.Empty,
+                CraftingStation = polePiece.m_craftingStation ? polePiece.m_craftingStation.name : string.Empty,
                 Requirements = requirements
             };
 
@@ -172,13 +172,13 @@ namespace TelvaTia.Pieces
             SetLods(prefab, renderers);
 
             var piece = prefab.GetComponent<Piece>();
-            var vanillaPole = sources[TaperedPrefab].GetComponent<Piece>();
+            var taperedPiece = sources[TaperedPrefab].GetComponent<Piece>();
             // The hanging brazier's placement rules and place effect are replaced with the tapered
             // pillar's.
-            CopyPlacementRules(piece, vanillaPole);
-            piece.m_placeEffect = vanillaPole.m_placeEffect;
+            CopyPlacementRules(piece, taperedPiece);
+            piece.m_placeEffect = taperedPiece.m_placeEffect;
 
-            var vanilla = sources[TaperedPrefab].GetComponent<WearNTear>();
+            var taperedWear = sources[TaperedPrefab].GetComponent<WearNTear>();
             var wear = prefab.GetComponent<WearNTear>();
             if (wear != null)
             {
@@ -188,10 +188,10 @@ namespace TelvaTia.Pieces
                 wear.m_worn = null;
                 wear.m_broken = null;
                 wear.m_fragmentRoots = null;
-                if (vanilla != null)
+                if (taperedWear != null)
                 {
-                    wear.m_hitEffect = vanilla.m_hitEffect;
-                    wear.m_destroyedEffect = vanilla.m_destroyedEffect;
+                    wear.m_hitEffect = taperedWear.m_hitEffect;
+                    wear.m_destroyedEffect = taperedWear.m_destroyedEffect;
                 }
             }
             return true;
@@ -243,7 +243,7 @@ namespace TelvaTia.Pieces
             transition = WeldEdge(transition, completedTapered, TaperedJoin);
             // Rotating +90° about z turns the pillar's up axis to -x, so the extension lies along
             // the arm at beam height with its end at x = 1.95.
-            var transfer = Matrix4x4.TRS(new Vector3(BeamEnd, 4f, 0f),
+            var transfer = Matrix4x4.TRS(new Vector3(BeamEnd, BeamY, 0f),
                 Quaternion.Euler(0f, 0f, 90f), Vector3.one);
             var extension = new MeshData()
                 .Append(pillar.ResizeAlongY(2.2f, true, true, true, true, 0.05f), transfer)
@@ -372,11 +372,11 @@ namespace TelvaTia.Pieces
             {
                 if (!side[g] || area[g] <= 0f)
                     continue;
-                var means = centre[g] / area[g];
+                var centroid = centre[g] / area[g];
                 // Folding the angle into 0–90 and subtracting 45 gives the offset from the nearest
                 // diagonal. A centroid at 50° gives 5° and is a notch; one at 100° gives -35° and
                 // is not.
-                var angle = Mathf.Repeat(Mathf.Atan2(means.z, means.x) * Mathf.Rad2Deg, 90f) - 45f;
+                var angle = Mathf.Repeat(Mathf.Atan2(centroid.z, centroid.x) * Mathf.Rad2Deg, 90f) - 45f;
                 if (Mathf.Abs(angle) <= NotchHalfAngle)
                     notchFaces.Add(g);
             }
@@ -412,13 +412,13 @@ namespace TelvaTia.Pieces
 
         private static MeshData BuildAshwood(MeshData pole)
         {
-            var source = pole.ResizeAlongY(AshPostHeight, false, true, true, false, 0.05f);
+            var post = pole.ResizeAlongY(AshPostHeight, false, true, true, false, 0.05f);
             // The beam is 2.2 m long. Rotated -90° about z, its up axis becomes +x, so from x =
             // -0.2 it reaches x = 2.0 at beam height.
             var beam = pole.ResizeAlongY(AshBeamEnd - AshBeamStart, false, true, true, false, 0.05f);
-            var transfer = Matrix4x4.TRS(new Vector3(AshBeamStart, 4f, 0f),
+            var transfer = Matrix4x4.TRS(new Vector3(AshBeamStart, BeamY, 0f),
                 Quaternion.Euler(0f, 0f, -90f), Vector3.one);
-            return new MeshData().Append(source, Matrix4x4.identity)
+            return new MeshData().Append(post, Matrix4x4.identity)
                 .Append(beam, transfer);
         }
 
@@ -433,7 +433,7 @@ namespace TelvaTia.Pieces
             }
             var holder = new GameObject("arch").transform;
             holder.SetParent(parent, false);
-            holder.localPosition = new Vector3(0.00765f, 2.1919f, 0f);
+            holder.localPosition = new Vector3(-ArchPostCentreX * ArchScale, BeamY - ArchBeamCentreY * ArchScale, 0f);
             holder.localScale = new Vector3(ArchScale, ArchScale, ArchDepthScale);
             var instance = UnityEngine.Object.Instantiate(source.gameObject, holder, false);
             instance.name = "New";
@@ -453,15 +453,15 @@ namespace TelvaTia.Pieces
             }
             // The topmost island's top centre, doubled with the lantern's scale, is subtracted
             // from the anchor, so that point lands under the arm's end.
-            var outward = candidates.OrderByDescending(b => b.max.y).First();
+            var top = candidates.OrderByDescending(b => b.max.y).First();
             // Islands below 1.46 form the lantern body. Their combined bounds, scaled, give the
             // centre used for the light, flare, warmth and collider.
             var body = candidates.Where(b => b.max.y < 1.46f).Aggregate((a, b) => { a.Encapsulate(b); return a; });
-            var original = new Vector3(1.8230001f, 3.78f, 0f);
-            var vertical = new Vector3(outward.center.x, outward.max.y, outward.center.z) * LanternScale;
+            var anchor = new Vector3(BeamEnd - LanternSetback, 3.78f, 0f);
+            var topCentre = new Vector3(top.center.x, top.max.y, top.center.z) * LanternScale;
             var holder = new GameObject("lantern");
             holder.transform.SetParent(prefab.transform, false);
-            holder.transform.localPosition = original - vertical;
+            holder.transform.localPosition = anchor - topCentre;
             holder.transform.localScale = Vector3.one * LanternScale;
             holder.AddComponent<MeshFilter>().sharedMesh = frame.ToMesh("landebex_streetlight_lantern");
             var renderer = holder.AddComponent<MeshRenderer>();
@@ -541,16 +541,17 @@ namespace TelvaTia.Pieces
         /// </summary>
         private static void AddFrameColliders(Transform parent, Bounds lantern)
         {
-            var floor = GraustenHalf * 2f;
-            // The base box spans 0–2 m, the tapered height. floor is the pillar's 0.5 m width.
-            AddCollider(parent, "collider_base", new Vector3(0f, 1f, 0f),
-                new Vector3(0.8f, 2f, 0.8f));
+            var pillarWidth = GraustenHalf * 2f;
+            // The base box spans 0–2 m, the tapered height. pillarWidth is the pillar's 0.5 m
+            // width.
+            AddCollider(parent, "collider_base", new Vector3(0f, TaperedHeight / 2f, 0f),
+                new Vector3(0.8f, TaperedHeight, 0.8f));
             // The post box spans 2.0 to 4.25 m, up to PostTop.
-            AddCollider(parent, "collider_post", new Vector3(0f, 3.125f, 0f),
-                new Vector3(floor, 2.25f, floor));
+            AddCollider(parent, "collider_post", new Vector3(0f, (TaperedHeight + PostTop) / 2f, 0f),
+                new Vector3(pillarWidth, PostTop - TaperedHeight, pillarWidth));
             // The beam box spans x from -0.25 to 1.95, the extension's length.
             AddCollider(parent, "collider_beam", new Vector3(0.85f, BeamY, 0f),
-                new Vector3(2.2f, floor, floor));
+                new Vector3(2.2f, pillarWidth, pillarWidth));
             AddCollider(parent, "collider_lantern", lantern.center, lantern.size);
         }
 
@@ -584,8 +585,8 @@ namespace TelvaTia.Pieces
             // This keeps the vanilla last-LOD cull height, or 0.02 if there are no LODs, and puts
             // all the new renderers in one LOD. Bounds are recalculated because the renderers
             // changed.
-            var maySee = lods.Length > 0 ? lods[lods.Length - 1].screenRelativeTransitionHeight : 0.02f;
-            group.SetLODs(new[] { new LOD(maySee, renderers.ToArray()) });
+            var cullHeight = lods.Length > 0 ? lods[lods.Length - 1].screenRelativeTransitionHeight : 0.02f;
+            group.SetLODs(new[] { new LOD(cullHeight, renderers.ToArray()) });
             group.RecalculateBounds();
         }
 
