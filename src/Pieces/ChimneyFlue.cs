@@ -17,11 +17,6 @@ namespace TelvaTia.Pieces
     /// </summary>
     internal static class ChimneyFlue
     {
-        /// <summary>
-        /// The flue is registered in order: Reshape runs first, then the stone effects, then the
-        /// icon render, so the icon shows the stone louvres. A failed check returns before
-        /// AddPiece, so the flue is then never added.
-        /// </summary>
         private const string PrefabName = "Landebex_chimney_flue";
         private const string BasePrefab = "iron_floor_2x2";
         private const string StoneSource = "stone_floor_2x2";
@@ -38,6 +33,11 @@ namespace TelvaTia.Pieces
         private const float SlatChord = 0.28f;
         private const float SlatThickness = 0.04f;
 
+        /// <summary>
+        /// The flue is registered in order: Reshape runs first, then the stone effects, then the
+        /// icon render, so the icon shows the stone louvres. A failed check returns before
+        /// AddPiece, so the flue is then never added.
+        /// </summary>
         public static void Register()
         {
             GameObject basePrefab = PrefabManager.Instance.GetPrefab(BasePrefab);
@@ -256,18 +256,17 @@ namespace TelvaTia.Pieces
             // plates, which span 0.92 to 1.0 (sideReach 0.96 ± half of FrameWidth 0.08).
             const float slatSpan = tile - 0.16f;
             const float sideReach = 0.96f;
-            float frameTop = FrameTop;
             float angle = SlatAngle * Mathf.Deg2Rad;
             // This is the vertical extent of a slat tilted about x: chord·sin + thickness·cos. At
             // 40°: 0.28·0.643 + 0.04·0.766 ≈ 0.211. So frameBottom ≈ 0.12 − 0.211 = −0.091, and
             // the plates reach below the piece origin.
             float slatBottom = SlatChord * Mathf.Sin(angle) + SlatThickness * Mathf.Cos(angle);
-            float frameBottom = frameTop - slatBottom;
+            float frameBottom = FrameTop - slatBottom;
             // One mesh is shared by both side plates, and another by all six slats.
             Mesh plateMesh = BoxMesh.Create("landebex_flue_side_plate",
-                new Vector3(FrameWidth, frameTop - frameBottom, tile),
+                new Vector3(FrameWidth, FrameTop - frameBottom, tile),
                 StoneEdgeBlocks, StoneTile, 3f);
-            float plateCenter = (frameTop + frameBottom) / 2f;
+            float plateCenter = (FrameTop + frameBottom) / 2f;
             AddPart(parent, "frame_east", plateMesh, material,
                     new Vector3(sideReach, plateCenter, 0f), Quaternion.identity, visible);
             AddPart(parent, "frame_west", plateMesh, material,
@@ -277,15 +276,15 @@ namespace TelvaTia.Pieces
                 new Vector3(slatSpan, SlatThickness, SlatChord),
                 StoneEdgeBlocks, StoneTile, 3f);
             // There are six slots of 2/6 ≈ 0.333 each, and slat centers fall mid-slot at ±0.167,
-            // ±0.5 and ±0.833. The -1 below is the tile's near edge.
+            // ±0.5 and ±0.833, counted from the tile's near edge at -HalfTile.
             const float spacing = tile / SlatCount;
             Quaternion tilt = Quaternion.Euler(SlatAngle, 0f, 0f);
             // This is half the tilted extent below FrameTop, about 0.015, which equals
             // plateCenter. So slat tops and plate tops both meet FrameTop.
-            float slatCenter = frameTop - slatBottom / 2f;
+            float slatCenter = FrameTop - slatBottom / 2f;
             for (int i = 0; i < SlatCount; i++)
             {
-                float coord = -1f + spacing * (i + 0.5f);
+                float coord = -HalfTile + spacing * (i + 0.5f);
                 AddPart(parent, $"louvre_{i + 1}", slatMesh, material,
                         new Vector3(0f, slatCenter, coord), tilt, visible);
             }
