@@ -33,12 +33,12 @@ namespace TelvaTia.Pieces
         private const float BaseInset = 0.16f;
 
         // Heights and widths of the copied ash and glow quads.
-        private const float AshHeight = 0.089999996f;
+        private const float AshHeight = BaseTop + 0.01f;
         /// <summary>
         /// The ash lies 1 cm above the 8 cm base top, and the glow 1 cm above the ash, so each
         /// draws over the one below.
         /// </summary>
-        private const float GlowHeight = 0.099999994f;
+        private const float GlowHeight = AshHeight + 0.01f;
         private const float AshSize = 0.8f;
         private const float GlowSize = 0.55f;
 

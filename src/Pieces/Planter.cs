@@ -197,10 +197,10 @@ namespace TelvaTia.Pieces
                 LOD[] lods = lodGroup.GetLODs();
                 // Keeps the floor's last cull height for the single LOD, or 0.01 if it had no
                 // LODs.
-                float fadeDistance = lods.Length > 0 ? lods[lods.Length - 1].screenRelativeTransitionHeight : 0.01f;
+                float cullHeight = lods.Length > 0 ? lods[lods.Length - 1].screenRelativeTransitionHeight : 0.01f;
                 // Only renderers in this list are culled with the group, so every renderer made
                 // above must be here.
-                lodGroup.SetLODs(new[] { new LOD(fadeDistance, renderers.ToArray()) });
+                lodGroup.SetLODs(new[] { new LOD(cullHeight, renderers.ToArray()) });
                 lodGroup.RecalculateBounds();
             }
 
@@ -218,7 +218,7 @@ namespace TelvaTia.Pieces
             MeshData parts = new MeshData();
 
             // Each side is cut into planks of roughly two metres.
-            int planks = Mathf.Max(1, Mathf.RoundToInt(length / 2f));
+            int planks = Mathf.Max(1, Mathf.RoundToInt(length / SideBeamLength));
             float plankLength = length / planks;
 
             foreach (float sign in new[] { -1f, 1f })
@@ -274,7 +274,7 @@ namespace TelvaTia.Pieces
                 // ends are clipped.
                 MeshData end = new MeshData().Append(cube, Matrix4x4.TRS(
                     new Vector3(sign * (half - beamWidth / 2), rimCentreY, 0f),
-                    Quaternion.identity, new Vector3(beamWidth, height, width + 1f)));
+                    Quaternion.identity, new Vector3(beamWidth, height, width + 2f * MitreOverrun)));
                 foreach (float side in new[] { -1f, 1f })
                 {
                     // Each plane is the matching plank's plane with normal and distance negated,
@@ -351,10 +351,10 @@ namespace TelvaTia.Pieces
                 go.transform.SetParent(parent, false);
                 // A centre at LegTop / 2 with height LegTop runs each leg from the ground to 0.5.
                 go.transform.localPosition = new Vector3(position * endX, LegTop / 2, 0f);
-                // The 90° turn about z stands the mesh's x axis upright, so the 0.5 x-scale
+                // The 90° turn about z stands the mesh's x axis upright, so the LegTop x-scale
                 // becomes the height.
                 go.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
-                go.transform.localScale = new Vector3(0.5f, LegWidth, LegWidth);
+                go.transform.localScale = new Vector3(LegTop, LegWidth, LegWidth);
                 go.AddComponent<MeshFilter>().sharedMesh = cube;
                 MeshRenderer renderer = go.AddComponent<MeshRenderer>();
                 renderer.sharedMaterials = materials;
@@ -378,8 +378,7 @@ namespace TelvaTia.Pieces
             Transform parent = prefab.transform;
             float half = length / 2;
             float halfWidth = Width / 2;
-            // Kept in step with RimTop and RimHeight by hand: 0.8 - 0.4 / 2.
-            float rimCentreY = 0.6f; // RimTop - RimHeight / 2
+            float rimCentreY = RimTop - RimHeight / 2f;
 
             // The side and end boxes overlap at the corners instead of following the mitres.
             AddCollider(parent, "collider_rim_south",

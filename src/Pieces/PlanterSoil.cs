@@ -34,7 +34,7 @@ namespace TelvaTia.Pieces
         private static readonly Collider[] Hits = new Collider[32];
         private static readonly Collider[] Found = new Collider[256];
 
-        private UnityEngine.Collider _soil;
+        private Collider _soil;
         private static int _pieceMask;
         /// <summary>
         /// Counts enabled planters, so IsOverSoil skips the physics query when there are none.

@@ -140,11 +140,11 @@ internal static class TriangleFloor
         foreach (var t in root.Cast<Transform>().ToList())
         {
             var point = root.InverseTransformPoint(t.position);
-            var name2 = t.name;
+            var childName = t.name;
             // The 0.01 margin keeps snap points lying on the diagonal, where the dot product is 0.
             // Only points beyond the cut are dropped.
-            var onBoundary = name2.StartsWith("$hud_snappoint") && Vector3.Dot(cutNormal, point) > 0.01f;
-            if (onBoundary || name2.Contains("snow"))
+            var beyondCut = childName.StartsWith("$hud_snappoint") && Vector3.Dot(cutNormal, point) > 0.01f;
+            if (beyondCut || childName.Contains("snow"))
                 UnityEngine.Object.DestroyImmediate(t.gameObject);
         }
 
