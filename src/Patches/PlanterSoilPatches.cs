@@ -41,10 +41,10 @@ internal static class PlayerPieceRayTestPatch
         if (!__result || piece == null || heightmap != null) return;
         if (!PlacementGhost.IsPlanting(__instance)) return;
         var planter = piece.GetComponent<PlanterSoil>();
-        var gcamera = GameCamera.instance;
-        if (planter == null || gcamera == null) return;
+        var camera = GameCamera.instance;
+        if (planter == null || camera == null) return;
 
-        var ray = new Ray(gcamera.transform.position, gcamera.transform.forward);
+        var ray = new Ray(camera.transform.position, camera.transform.forward);
         // The soil is tested along the camera's forward ray, together with the original hit point.
         if (!planter.TryHitSoil(ray, point, out var soilPoint)) return;
         var soilHeightmap = Heightmap.FindHeightmap(soilPoint);
@@ -69,17 +69,17 @@ internal static class WearNTearHighlightPatch
 
     private static bool Prefix(WearNTear __instance)
     {
-        var pot = __instance.GetComponent<PlanterSoil>();
+        var planter = __instance.GetComponent<PlanterSoil>();
         var player = Player.m_localPlayer;
         var camera = GameCamera.instance;
-        if (pot == null || player == null || camera == null ||
+        if (planter == null || player == null || camera == null ||
             !PlacementGhost.IsPlanting(player)) return true;
 
         var ray = new Ray(camera.transform.position, camera.transform.forward);
         // Returning false skips the original highlight. The 50 m ray uses the player's remove
         // mask, and the highlight stays when that ray misses or its hit is not on soil.
         return !Physics.Raycast(ray, out var hit, 50f, RemoveRayMask(player)) ||
-               !pot.TryHitSoil(ray, hit.point, out _);
+               !planter.TryHitSoil(ray, hit.point, out _);
     }
 }
 

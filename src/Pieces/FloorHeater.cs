@@ -160,11 +160,11 @@ namespace TelvaTia.Pieces
             // the ash or the LOD group.
             embersRoot.transform.SetParent(prefab.transform, false);
             CopyFlat(glowSource, embersRoot.transform, "glow", GlowHeight, GlowSize);
-            GameObject magmaLight = Object.Instantiate(
+            GameObject emberLight = Object.Instantiate(
                 lightSource.gameObject, embersRoot.transform, false);
-            magmaLight.name = "Point light";
+            emberLight.name = "Point light";
             // The light sits 0.5 m above the base, which is 25 cm over the tops of the side walls.
-            magmaLight.transform.localPosition = new Vector3(0f, LightHeight, 0f);
+            emberLight.transform.localPosition = new Vector3(0f, LightHeight, 0f);
 
             // It covers the whole 1 m tile up to the 0.25 m wall tops, centered at half that
             // height so it rests on y = 0.
