@@ -98,8 +98,8 @@ namespace TelvaTia.Pieces
                         "Chicken coop door: '" + part.name + "' can't be read; skipped.");
                     return false;
                 }
-                // One world metre in the part's local units. E.g. lossyScale.y 0.5 gives 2.
-                float lift = 1f / part.transform.lossyScale.y;
+                // Shorten, one world metre, in the part's local units. E.g. lossyScale.y 0.5 gives 2.
+                float lift = Shorten / part.transform.lossyScale.y;
                 for (int i = 0; i < data.Positions.Count; i++)
                 {
                     Vector3 p = data.Positions[i];
@@ -176,8 +176,8 @@ namespace TelvaTia.Pieces
                 return null;
             }
             float height = whole.Positions.Max(p => p.y);
-            // One world metre in the leaf's local units, the amount the gate is shortened by.
-            float shift = 1f / leaf.transform.lossyScale.y;
+            // Shorten, one world metre, in the leaf's local units.
+            float shift = Shorten / leaf.transform.lossyScale.y;
             float newHeight = height - shift;
             float middle = height / 2f;
             // Bottom band (y ≤ EndBand) stays put, top band drops by shift, and the middle is

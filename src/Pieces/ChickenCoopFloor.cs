@@ -198,8 +198,8 @@ namespace TelvaTia.Pieces
             var collider = warmth.AddComponent<BoxCollider>();
             collider.isTrigger = true;
             // Spans y 0.081 to 1.0, from ThatchBase to WarmthHeight, over the 2 by 2 m floor.
-            collider.center = new Vector3(0f, 0.5405f, 0f);
-            collider.size = new Vector3(2f, 0.919f, 2f);
+            collider.center = new Vector3(0f, (ThatchBase + WarmthHeight) / 2f, 0f);
+            collider.size = new Vector3(2f * HalfFloor, WarmthHeight - ThatchBase, 2f * HalfFloor);
             warmth.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
             // Starts inactive; CoopFloorWarmth holds it and switches it.
             warmth.SetActive(false);
