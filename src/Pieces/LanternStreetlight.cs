@@ -542,8 +542,7 @@ namespace TelvaTia.Pieces
         private static void AddFrameColliders(Transform parent, Bounds lantern)
         {
             var pillarWidth = GraustenHalf * 2f;
-            // The base box spans 0–2 m, the tapered height. pillarWidth is the pillar's 0.5 m
-            // width.
+            // The base box spans 0–2 m, the tapered height.
             AddCollider(parent, "collider_base", new Vector3(0f, TaperedHeight / 2f, 0f),
                 new Vector3(0.8f, TaperedHeight, 0.8f));
             // The post box spans 2.0 to 4.25 m, up to PostTop.
