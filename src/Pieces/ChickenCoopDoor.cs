@@ -98,7 +98,8 @@ namespace TelvaTia.Pieces
                         "Chicken coop door: '" + part.name + "' can't be read; skipped.");
                     return false;
                 }
-                // Shorten, one world metre, in the part's local units. E.g. lossyScale.y 0.5 gives 2.
+                // Shorten, one world metre, in the part's local units. E.g. lossyScale.y 0.5
+                // gives 2.
                 float lift = Shorten / part.transform.lossyScale.y;
                 for (int i = 0; i < data.Positions.Count; i++)
                 {
